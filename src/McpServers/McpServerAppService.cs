@@ -137,6 +137,30 @@ public class McpServerAppService : AIManagementAppService, IMcpServerAppService
         await Repository.DeleteAsync(id).ConfigureAwait(false);
     }
 
+    [Authorize("AIManagement.McpServers")]
+    public virtual async Task<McpServerConnectionTestResultDto> TestConnectionAsync(Guid id)
+    {
+        var entity = await Repository.GetAsync(id).ConfigureAwait(false);
+        var configuration = MapToConfiguration(entity);
+        using var cancellationTokenSource = new CancellationTokenSource(GetConnectionTestCancellationTimeout(entity.TransportType));
+        try
+        {
+            await using var client = await LazyServiceProvider.LazyGetRequiredService<IMcpClientFactory>()
+                .CreateAsync(configuration, cancellationTokenSource.Token).ConfigureAwait(false);
+            var tools = (await client.ListToolsAsync(cancellationToken: cancellationTokenSource.Token).ConfigureAwait(false)).ToList();
+            await CacheToolsFromSessionAsync(entity.Id, configuration, tools, cancellationTokenSource.Token).ConfigureAwait(false);
+            return new McpServerConnectionTestResultDto { Success = true, ToolNames = tools.Select(x => x.Name).ToList() };
+        }
+        catch (BusinessException ex)
+        {
+            return new McpServerConnectionTestResultDto { ErrorMessage = GetLocalizedExceptionMessage(ex) };
+        }
+        catch (Exception ex)
+        {
+            return new McpServerConnectionTestResultDto { ErrorMessage = ex.Message };
+        }
+    }
+
     protected virtual TimeSpan GetConnectionTestCancellationTimeout(McpServerTransportType transportType)
     {
         // The configured Stdio timeout is clamped to 30..600 seconds, so a setting of 5 gives 30

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Ixtetor.AIManagement.BackgroundJobs;
 using Microsoft.AspNetCore.Authorization;
+using Ixtetor.Vcp;
 using Ixtetor.Vcp.Application.Dtos;
 using Ixtetor.Vcp.BackgroundJobs;
 using Ixtetor.Vcp.BlobStoring;
@@ -51,6 +53,39 @@ namespace Ixtetor.AIManagement.WorkspaceDataSources
                 MaxFileSize = Options.MaxFileSize,
                 MaxFileSizeDisplay = Options.GetMaxFileSizeDisplay()
             });
+        }
+
+        [Authorize("AIManagement.WorkspaceDataSources.Create")]
+        public virtual async Task<WorkspaceDataSourceDto> UploadAsync(Guid workspaceId, IRemoteStreamContent file)
+        {
+            var fileName = Path.GetFileName(file.FileName ?? string.Empty);
+            var extension = Path.GetExtension(fileName).ToLowerInvariant();
+            if (!Options.AllowedFileExtensions.Contains(extension))
+            {
+                throw new BusinessException("AIManagement:FileExtensionNotAllowed")
+                    .WithData("Extension", extension)
+                    .WithData("AllowedExtensions", Options.GetAllowedExtensionsDisplay());
+            }
+
+            using var content = new MemoryStream();
+            await file.GetStream().CopyToAsync(content);
+            if (content.Length > Options.MaxFileSize)
+            {
+                throw new BusinessException("AIManagement:FileTooLarge")
+                    .WithData("MaxFileSize", Options.GetMaxFileSizeDisplay());
+            }
+
+            var entity = await Manager.CreateAsync(workspaceId, fileName, GetContentTypeFromExtension(extension));
+            content.Position = 0;
+            await BlobContainer.SaveAsync(entity.BlobName, content, overrideExisting: true);
+            await Repository.InsertAsync(entity);
+
+            await BackgroundJobManager.EnqueueAsync(new IndexDocumentJobArgs
+            {
+                DataSourceId = entity.Id
+            });
+
+            return ObjectMapper.Map<WorkspaceDataSource, WorkspaceDataSourceDto>(entity);
         }
 
         [Authorize("AIManagement.WorkspaceDataSources.Update")]
