@@ -90,8 +90,8 @@ public sealed class ModelServer : IDisposable
     public string Url { get; }
 
     /// <summary>Workspace settings whose model and embedder are this server's.</summary>
-    public string Settings(string collection = "c1")
-        => $$""","apiBaseUrl":"{{Url}}","embedderProvider":"OpenAI","embedderModelName":"emb","embedderApiBaseUrl":"{{Url}}","vectorStoreProvider":"InMemory","vectorStoreSettings":"{\"collectionName\":\"{{collection}}\"}" """;
+    public string Settings()
+        => $$""","apiBaseUrl":"{{Url}}","embedderProvider":"OpenAI","embedderModelName":"emb","embedderApiBaseUrl":"{{Url}}","vectorStoreProvider":"InMemory","vectorStoreSettings":"{\"collectionName\":\"c1\"}" """;
 
     public void Dispose() => _process.Kill(true);
 }
