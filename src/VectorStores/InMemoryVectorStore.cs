@@ -42,7 +42,7 @@ public class InMemoryVectorStore(string collectionName, ConcurrentDictionary<str
 
     public Task InitializeAsync()
     {
-        _ = Collection;
+        collections.TryAdd(collectionName, []);
         return Task.CompletedTask;
     }
 
