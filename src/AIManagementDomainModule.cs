@@ -25,8 +25,6 @@ public class AIManagementDomainModule : VcpModule
     {
         var services = context.Services;
         services.AddDistributedMemoryCache();
-        services.AddOptions<McpClientFactoryOptions>();
-        services.AddOptions<WorkspaceDataSourceOptions>();
 
         services.AddTransient<IWorkspaceRepository, WorkspaceRepository>();
         services.AddTransient<IMcpServerRepository, McpServerRepository>();
@@ -47,8 +45,7 @@ public class AIManagementDomainModule : VcpModule
 
         services.AddTransient<VectorStoreResolver>();
         services.AddTransient<VectorStoreInitializer>();
-        services.AddSingleton<InMemoryVectorStoreFactory>();
-        services.AddSingleton<IVectorStoreFactory>(sp => sp.GetRequiredService<InMemoryVectorStoreFactory>());
+        services.AddSingleton<IVectorStoreFactory, InMemoryVectorStoreFactory>();
         services.AddTransient<IAsyncBackgroundJob<IndexDocumentJobArgs>, IndexDocumentJob>();
 
         services.AddSingleton<IMcpToolCatalogCache, McpToolCatalogCache>();

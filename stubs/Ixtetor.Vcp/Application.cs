@@ -23,7 +23,6 @@ namespace Ixtetor.Vcp.Application
         {
             var services = context.Services;
             services.AddLogging();
-            services.AddOptions();
             services.AddSingleton<IClock, Clock>();
             services.AddSingleton<Threading.ICancellationTokenProvider, Threading.NullCancellationTokenProvider>();
             services.AddSingleton<CurrentUserPermissions>();
@@ -154,7 +153,7 @@ namespace Ixtetor.Vcp.DependencyInjection
                 .OfType<string>();
             foreach (var policy in policies.Where(p => !_permissions.IsGranted(p)))
             {
-                throw new VcpAuthorizationException($"Authorization failed! Given policy has not granted: {policy}", "Ixtetor.Authorization:010001", null)
+                throw new VcpAuthorizationException($"The current user lacks the permission {policy}.", "Ixtetor.Authorization:010001", null)
                     .WithData("PolicyName", policy);
             }
             try

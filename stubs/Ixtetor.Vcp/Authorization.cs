@@ -25,7 +25,7 @@ namespace Ixtetor.Vcp.Authorization
     }
 
     public class VcpAuthorizationException(string? message, string? code, Exception? innerException)
-        : Exception(message ?? "Authorization failed! The current user has not been granted this resource.", innerException)
+        : Exception(message ?? "The current user may not use this resource.", innerException)
     {
         public string? Code { get; } = code;
 

@@ -9,10 +9,6 @@ namespace Ixtetor.Vcp.Domain.Entities
 {
     public abstract class Entity<TKey>
     {
-        protected Entity()
-        {
-        }
-
         protected Entity(TKey id) => Id = id;
 
         public virtual TKey Id { get; protected set; } = default!;
@@ -25,10 +21,6 @@ namespace Ixtetor.Vcp.Domain.Entities
 
     public abstract class CreationAuditedEntity<TKey> : Entity<TKey>, IHasCreationTime
     {
-        protected CreationAuditedEntity()
-        {
-        }
-
         protected CreationAuditedEntity(TKey id) : base(id)
         {
         }
@@ -39,12 +31,7 @@ namespace Ixtetor.Vcp.Domain.Entities
     }
 
     public class EntityNotFoundException(Type entityType, object? id)
-        : Exception($"There is no such an entity. Entity type: {entityType.FullName}, id: {id}")
-    {
-        public Type EntityType { get; } = entityType;
-
-        public object? Id { get; } = id;
-    }
+        : Exception($"No {entityType.FullName} was found for '{id}'.");
 }
 
 namespace Ixtetor.Vcp.Domain.Repositories

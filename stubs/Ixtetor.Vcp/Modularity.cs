@@ -23,15 +23,12 @@ public class ServiceConfigurationContext(IServiceCollection services)
     public IServiceCollection Services { get; } = services;
 }
 
-public class ApplicationInitializationContext(IServiceProvider serviceProvider)
-{
-    public IServiceProvider ServiceProvider { get; } = serviceProvider;
-}
+public class ApplicationInitializationContext;
 
 /// <summary>
 /// Starts a module as a host does: every module it depends on is configured first, then the
-/// application services of each module's assembly are registered by convention, the host's own
-/// services are added, and OnApplicationInitialization runs in the same order.
+/// application services of each module's assembly are registered by convention, and
+/// OnApplicationInitialization runs in the same order.
 /// </summary>
 public sealed class VcpApplication : IDisposable
 {
@@ -39,7 +36,7 @@ public sealed class VcpApplication : IDisposable
 
     public ServiceProvider ServiceProvider { get; }
 
-    public static VcpApplication Create<TStartupModule>(string applicationName, Action<IServiceCollection>? configureServices = null)
+    public static VcpApplication Create<TStartupModule>(string applicationName)
         where TStartupModule : VcpModule
     {
         var moduleTypes = new List<Type>();
@@ -57,10 +54,9 @@ public sealed class VcpApplication : IDisposable
         {
             ApplicationServiceRegistrar.AddApplicationServices(services, assembly);
         }
-        configureServices?.Invoke(services);
 
         var application = new VcpApplication(services.BuildServiceProvider());
-        var initializationContext = new ApplicationInitializationContext(application.ServiceProvider);
+        var initializationContext = new ApplicationInitializationContext();
         foreach (var module in modules)
         {
             module.OnApplicationInitialization(initializationContext);

@@ -58,10 +58,6 @@ namespace Ixtetor.Vcp.BlobStoring
         {
             using var buffer = new MemoryStream();
             await stream.CopyToAsync(buffer, cancellationToken);
-            if (!overrideExisting && _blobs.ContainsKey(name))
-            {
-                throw new InvalidOperationException($"Saving BLOB '{name}' failed: it already exists.");
-            }
             _blobs[name] = buffer.ToArray();
         }
 

@@ -36,17 +36,18 @@ public class ChatTests(ModelServer server) : IClassFixture<ModelServer>
     }
 
     [Fact]
-    public async Task GenerateEmbeddingsGivesOneVectorPerInputInOrder()
+    public async Task GenerateEmbeddingsGivesOneVectorPerInputInOrderAndTheUsage()
     {
         await CreateWorkspace();
 
-        var data = (await _module.Call("""AIEmbeddingIntegrationService.GenerateEmbeddingsAsync ["w1",{"inputs":["red apple","green apple","blue sky"]}]"""))
-            .GetProperty("data").EnumerateArray().ToList();
+        var response = await _module.Call("""AIEmbeddingIntegrationService.GenerateEmbeddingsAsync ["w1",{"inputs":["red apple","green apple","blue sky"]}]""");
+        var data = response.GetProperty("data").EnumerateArray().ToList();
 
         Assert.Equal(["0", "1", "2"], data.Select(x => x.Str("index")));
         var vectors = data.Select(x => x.GetProperty("embedding").EnumerateArray().Select(v => v.GetSingle()).ToArray()).ToList();
         var similarity = (int a, int b) => vectors[a].Zip(vectors[b]).Sum(p => p.First * p.Second);
         Assert.True(similarity(0, 1) > similarity(0, 2));
+        Assert.Equal(("6", "6"), (response.GetProperty("usage").Str("promptTokens"), response.GetProperty("usage").Str("totalTokens")));
     }
 
     [Fact]

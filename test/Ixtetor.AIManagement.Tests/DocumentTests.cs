@@ -10,7 +10,7 @@ public class DocumentTests(ModelServer server) : IClassFixture<ModelServer>, IDi
     private readonly Module _module = new();
     private readonly string _folder = Directory.CreateTempSubdirectory().FullName;
 
-    private List<VectorStoreChunk> Chunks => _module.Get<InMemoryVectorStoreFactory>().Collections["c1"];
+    private List<VectorStoreChunk> Chunks => ((InMemoryVectorStoreFactory)_module.Get<IVectorStoreFactory>()).Collections["c1"];
 
     private async Task<JsonElement> Upload(string workspaceId, string fileName, string text)
     {

@@ -31,10 +31,10 @@ public class IntegrationTests
     {
         using var module = new Module("AIManagement.Workspaces,AIManagement.WorkspaceDataSources.Create");
 
-        Assert.Contains("VcpAuthorizationException: Authorization failed! Given policy has not granted: AIManagement.Workspaces.Create",
+        Assert.Contains("VcpAuthorizationException: The current user lacks the permission AIManagement.Workspaces.Create.",
             await module.Error("""WorkspaceAppService.CreateAsync [{"name":"w1"}]"""));
         Assert.Equal("0", (await module.Call("""WorkspaceAppService.GetListAsync [{}]""")).Str("totalCount"));
-        Assert.Contains("not granted: AIManagement.WorkspaceDataSources (Ixtetor.Authorization:010001)",
+        Assert.Contains("lacks the permission AIManagement.WorkspaceDataSources. (Ixtetor.Authorization:010001)",
             await module.Error($"""WorkspaceDataSourceAppService.UploadAsync ["{Guid.NewGuid()}","{typeof(Module).Assembly.Location}"]"""));
     }
 }

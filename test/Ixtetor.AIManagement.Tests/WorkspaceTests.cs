@@ -11,7 +11,7 @@ public class WorkspaceTests
     {
         var id = await _module.CreateWorkspace("w1", ""","vectorStoreProvider":"InMemory","vectorStoreSettings":" {\"collectionName\":\"docs\"} " """);
 
-        Assert.True(_module.Get<InMemoryVectorStoreFactory>().Collections.ContainsKey("docs"));
+        Assert.True(((InMemoryVectorStoreFactory)_module.Get<IVectorStoreFactory>()).Collections.ContainsKey("docs"));
         var workspace = await _module.Call($"""WorkspaceAppService.GetAsync ["{id}"]""");
         Assert.Equal("""{"collectionName":"docs"}""", workspace.Str("vectorStoreSettings"));
         Assert.Equal(id, (await _module.Call("""WorkspaceAppService.GetByNameAsync ["w1"]""")).Str("id"));

@@ -40,9 +40,8 @@ public class AIEmbeddingIntegrationService : AIManagementAppService, IAIEmbeddin
         var embeddingClient = await EmbeddingClientResolver.ResolveAsync(workspace).ConfigureAwait(false);
         var result = await embeddingClient.GenerateAsync(input.Inputs, cancellationToken: cancellationToken).ConfigureAwait(false);
 
-        // Tokens are summed from each embedding's "PromptTokens" property; entries without an int
-        // there add nothing, so the total can be 0.
-        int totalPromptTokens = 0;
+        // The server reports the token counts once, on the whole result's usage.
+        int totalPromptTokens = (int)(result.Usage?.InputTokenCount ?? 0);
         var data = new AIEmbeddingIntegrationDataDto[result.Count];
 
         for (int i = 0; i < result.Count; i++)
@@ -53,11 +52,6 @@ public class AIEmbeddingIntegrationService : AIManagementAppService, IAIEmbeddin
                 Index = i,
                 Embedding = embedding.Vector.ToArray()
             };
-
-            if (embedding.AdditionalProperties?.TryGetValue("PromptTokens", out var tokens) == true && tokens is int t)
-            {
-                totalPromptTokens += t;
-            }
         }
 
         return new AIEmbeddingIntegrationResponseDto
@@ -66,7 +60,7 @@ public class AIEmbeddingIntegrationService : AIManagementAppService, IAIEmbeddin
             Usage = new AIEmbeddingIntegrationUsageDto
             {
                 PromptTokens = totalPromptTokens,
-                TotalTokens = totalPromptTokens
+                TotalTokens = (int)(result.Usage?.TotalTokenCount ?? totalPromptTokens)
             }
         };
     }
