@@ -131,10 +131,11 @@ namespace Ixtetor.AIManagement.WorkspaceDataSources
         public virtual async Task<PagedResultDto<WorkspaceDataSourceDto>> GetListAsync(
             WorkspaceDataSourceGetListInput input)
         {
-            // This count and list use neither the filter nor paging from the input, so every
-            // document is returned in one page.
-            var totalCount = await Repository.GetCountAsync();
-            var entities = await Repository.GetListAsync();
+            // The count uses the same filter as the list but no paging, so it gives the total
+            // number of matches across every workspace rather than the size of this page.
+            var totalCount = await Repository.GetFilteredCountAsync(input.Filter);
+            var entities = await Repository.GetFilteredPagedListAsync(
+                input.SkipCount, input.MaxResultCount, input.Sorting, input.Filter);
 
             return new PagedResultDto<WorkspaceDataSourceDto>(
                 totalCount,

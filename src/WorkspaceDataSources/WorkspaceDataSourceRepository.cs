@@ -12,6 +12,10 @@ public interface IWorkspaceDataSourceRepository : IRepository<WorkspaceDataSourc
     Task<long> GetCountByWorkspaceIdAsync(Guid workspaceId, string? filter);
 
     Task<List<WorkspaceDataSource>> GetListByWorkspaceIdAsync(Guid workspaceId, int skipCount, int maxResultCount, string? sorting, string? filter);
+
+    Task<long> GetFilteredCountAsync(string? filter);
+
+    Task<List<WorkspaceDataSource>> GetFilteredPagedListAsync(int skipCount, int maxResultCount, string? sorting, string? filter);
 }
 
 public class WorkspaceDataSourceRepository(InMemoryDataStore dataStore, IClock clock)
@@ -23,12 +27,18 @@ public class WorkspaceDataSourceRepository(InMemoryDataStore dataStore, IClock c
     public virtual Task<List<WorkspaceDataSource>> GetListByWorkspaceIdAsync(Guid workspaceId, int skipCount, int maxResultCount, string? sorting, string? filter)
         => Task.FromResult(GetPage(Filter(workspaceId, filter), skipCount, maxResultCount, sorting));
 
+    public virtual Task<long> GetFilteredCountAsync(string? filter) => Task.FromResult((long)Filter(null, filter).Count());
+
+    public virtual Task<List<WorkspaceDataSource>> GetFilteredPagedListAsync(int skipCount, int maxResultCount, string? sorting, string? filter)
+        => Task.FromResult(GetPage(Filter(null, filter), skipCount, maxResultCount, sorting));
+
     /// <summary>
-    /// The filter text matches the file name or the description, ignoring case.
+    /// The filter text matches the file name or the description, ignoring case; a null workspace id
+    /// takes the documents of every workspace.
     /// </summary>
-    protected virtual IQueryable<WorkspaceDataSource> Filter(Guid workspaceId, string? filter)
+    protected virtual IQueryable<WorkspaceDataSource> Filter(Guid? workspaceId, string? filter)
     {
-        var query = Query.Where(x => x.WorkspaceId == workspaceId);
+        var query = Query.Where(x => workspaceId == null || x.WorkspaceId == workspaceId);
         return filter.IsNullOrWhiteSpace()
             ? query
             : query.Where(x => x.FileName.Contains(filter, StringComparison.OrdinalIgnoreCase)

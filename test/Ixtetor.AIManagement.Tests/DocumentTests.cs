@@ -33,7 +33,9 @@ public class DocumentTests(ModelServer server) : IClassFixture<ModelServer>, IDi
         var document = await _module.Call($"""WorkspaceDataSourceAppService.GetAsync ["{pets}"]""");
         Assert.Equal(("pets.txt", "text/plain", "True", ""), (document.Str("fileName"), document.Str("contentType"), document.Str("isProcessed"), document.Str("lastError")));
         Assert.Equal(["geo.md", "pets.txt"], Chunks.Select(x => x.FileName).Order());
-        Assert.Equal("2", (await _module.Call("""WorkspaceDataSourceAppService.GetListAsync [{}]""")).Str("totalCount"));
+        var all = await _module.Call("""WorkspaceDataSourceAppService.GetListAsync [{"sorting":"FileName DESC","maxResultCount":1}]""");
+        Assert.Equal(("2", 1, "pets.txt"), (all.Str("totalCount"), all.GetProperty("items").GetArrayLength(), all.GetProperty("items")[0].Str("fileName")));
+        Assert.Equal("1", (await _module.Call("""WorkspaceDataSourceAppService.GetListAsync [{"filter":"GEO"}]""")).Str("totalCount"));
         var page = await _module.Call($$"""WorkspaceDataSourceAppService.GetListByWorkspaceIdAsync ["{{workspace}}",{"filter":".MD","sorting":"FileName","maxResultCount":5}]""");
         Assert.Equal(("1", "geo.md"), (page.Str("totalCount"), page.GetProperty("items")[0].Str("fileName")));
         var updated = await _module.Call($$"""WorkspaceDataSourceAppService.UpdateAsync ["{{pets}}",{"description":"animals","isProcessed":false}]""");
