@@ -6,8 +6,6 @@ using Ixtetor.Vcp.Mapperly;
 
 using Microsoft.Extensions.DependencyInjection;
 
-using VcpAutoMapperServiceCollectionExtensions = Microsoft.Extensions.DependencyInjection.VcpAutoMapperServiceCollectionExtensions;
-
 namespace Ixtetor.AIManagement;
 
 /// <summary>
@@ -27,7 +25,7 @@ public class AIManagementApplicationModule : VcpModule
     {
         // Registers the Mapperly-based object mapper for this module's assembly, which is how the
         // mapper classes above get picked up.
-        VcpAutoMapperServiceCollectionExtensions.AddMapperlyObjectMapper<AIManagementApplicationModule>(context.Services);
+        context.Services.AddMapperlyObjectMapper<AIManagementApplicationModule>();
     }
 
     public override void OnApplicationInitialization(ApplicationInitializationContext context)

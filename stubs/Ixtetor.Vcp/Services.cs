@@ -132,10 +132,10 @@ namespace Ixtetor.Vcp.Mapperly
 
 namespace Microsoft.Extensions.DependencyInjection
 {
-    public static class VcpAutoMapperServiceCollectionExtensions
+    public static class VcpMapperlyServiceCollectionExtensions
     {
         /// <summary>Registers every MapperBase class of TContext's assembly under its MapperBase type.</summary>
-        public static IServiceCollection AddMapperlyObjectMapper<TContext>(IServiceCollection services)
+        public static IServiceCollection AddMapperlyObjectMapper<TContext>(this IServiceCollection services)
         {
             foreach (var type in typeof(TContext).Assembly.GetTypes().Where(t => t is { IsClass: true, IsAbstract: false }))
             {
