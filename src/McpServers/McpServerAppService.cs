@@ -9,6 +9,7 @@ using Ixtetor.AIManagement.Abstractions;
 using Ixtetor.AIManagement.Mcp;
 using Ixtetor.AIManagement.Models;
 using Ixtetor.Vcp;
+using Ixtetor.Vcp.Application.Dtos;
 using Ixtetor.Vcp.Application.Services;
 using Ixtetor.Vcp.Domain.Entities;
 using Ixtetor.Vcp.Domain.Repositories;
@@ -57,12 +58,12 @@ public class McpServerAppService : AIManagementAppService, IMcpServerAppService
     public virtual async Task<McpServerDetailDto> GetByNameAsync(string name)
     {
         var entity = await Repository.FindByNameAsync(name).ConfigureAwait(false)
-            ?? throw new Ixtetor.Vcp.Domain.Entities.EntityNotFoundException(typeof(McpServer), name);
+            ?? throw new EntityNotFoundException(typeof(McpServer), name);
         return ObjectMapper.Map<McpServer, McpServerDetailDto>(entity);
     }
 
     [Authorize("AIManagement.McpServers")]
-    public virtual async Task<Ixtetor.Vcp.Application.Dtos.PagedResultDto<McpServerDto>> GetListAsync(McpServerGetListInput input)
+    public virtual async Task<PagedResultDto<McpServerDto>> GetListAsync(McpServerGetListInput input)
     {
         // With no sorting given, the newest servers come first.
         var entities = await Repository.GetFilteredPagedListAsync(
@@ -77,7 +78,7 @@ public class McpServerAppService : AIManagementAppService, IMcpServerAppService
         // across all pages.
         var totalCount = await Repository.GetFilteredCountAsync(input.Filter, input.IsActive, input.TransportType).ConfigureAwait(false);
 
-        return new Ixtetor.Vcp.Application.Dtos.PagedResultDto<McpServerDto>(
+        return new PagedResultDto<McpServerDto>(
             totalCount,
             ObjectMapper.Map<List<McpServer>, List<McpServerDto>>(entities)
         );
@@ -280,7 +281,7 @@ public class McpServerAppService : AIManagementAppService, IMcpServerAppService
         // anything else, it is split on spaces, so "-v --port 80" gives three arguments.
         if (json.TrimStart().StartsWith("["))
         {
-            try { return System.Text.Json.JsonSerializer.Deserialize<List<string>>(json); } catch { }
+            try { return JsonSerializer.Deserialize<List<string>>(json); } catch { }
         }
         return json.Split(' ', StringSplitOptions.RemoveEmptyEntries);
     }
@@ -290,7 +291,7 @@ public class McpServerAppService : AIManagementAppService, IMcpServerAppService
         if (string.IsNullOrWhiteSpace(json)) return null;
         // Invalid JSON gives null instead of an exception, so bad stored headers or environment
         // values come through as none.
-        try { return System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(json); } catch { return null; }
+        try { return JsonSerializer.Deserialize<Dictionary<string, string>>(json); } catch { return null; }
     }
 
     protected virtual void ConfigureTransport(McpServer entity, McpServerTransportType transportType, McpServerCreateInput input)

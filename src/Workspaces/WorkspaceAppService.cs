@@ -451,7 +451,7 @@ public class WorkspaceAppService : AIManagementAppService, IWorkspaceAppService
                     IsEnabled = connection.IsEnabled,
                     CreationTime = connection.CreationTime,
                     CreatorId = connection.CreatorId,
-                    McpServer = ObjectMapper.Map<Ixtetor.AIManagement.McpServers.McpServer, McpServerDto>(mcpServer)
+                    McpServer = ObjectMapper.Map<McpServer, McpServerDto>(mcpServer)
                 });
             }
         }
@@ -478,7 +478,7 @@ public class WorkspaceAppService : AIManagementAppService, IWorkspaceAppService
             IsEnabled = connection.IsEnabled,
             CreationTime = connection.CreationTime,
             CreatorId = connection.CreatorId,
-            McpServer = ObjectMapper.Map<Ixtetor.AIManagement.McpServers.McpServer, McpServerDto>(mcpServer)
+            McpServer = ObjectMapper.Map<McpServer, McpServerDto>(mcpServer)
         };
     }
 
@@ -513,7 +513,7 @@ public class WorkspaceAppService : AIManagementAppService, IWorkspaceAppService
             IsEnabled = connection.IsEnabled,
             CreationTime = connection.CreationTime,
             CreatorId = connection.CreatorId,
-            McpServer = ObjectMapper.Map<Ixtetor.AIManagement.McpServers.McpServer, McpServerDto>(mcpServer)
+            McpServer = ObjectMapper.Map<McpServer, McpServerDto>(mcpServer)
         };
     }
 
