@@ -34,21 +34,21 @@ public class WorkspaceAppService : AIManagementAppService, IWorkspaceAppService
     /// Initializes a new instance of <see cref="WorkspaceAppService"/>.
     /// </summary>
     /// <param name="repository">The workspace repository.</param>
-    /// <param name="applicationWorkspaceProviderRepository">The application AI provider repository.</param>
+    /// <param name="applicationAIProviderRepository">The application AI provider repository.</param>
     /// <param name="mcpServerRepository">The MCP server repository.</param>
     /// <param name="applicationWorkspaceManager">The application workspace manager.</param>
     /// <param name="vectorStoreInitializer">The vector store initializer.</param>
     /// <param name="vectorStoreFactories">The vector store factories.</param>
     public WorkspaceAppService(
         IWorkspaceRepository repository,
-        IRepository<ApplicationAIProvider, Guid> applicationWorkspaceProviderRepository,
+        IRepository<ApplicationAIProvider, Guid> applicationAIProviderRepository,
         IMcpServerRepository mcpServerRepository,
         ApplicationWorkspaceManager applicationWorkspaceManager,
         VectorStoreInitializer vectorStoreInitializer,
         IEnumerable<IVectorStoreFactory> vectorStoreFactories)
     {
         Repository = repository;
-        ApplicationAIProviderRepository = applicationWorkspaceProviderRepository;
+        ApplicationAIProviderRepository = applicationAIProviderRepository;
         McpServerRepository = mcpServerRepository;
         ApplicationWorkspaceManager = applicationWorkspaceManager;
         VectorStoreInitializer = vectorStoreInitializer;
